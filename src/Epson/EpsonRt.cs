@@ -804,7 +804,7 @@ namespace CashRt.Epson
                                 rowDesc.Left(20),
                                 localDiscount);
 
-                            totalDiscountLocal = Math.Round(totalDiscountLocal - (double)localDiscount);
+                            totalDiscountLocal = Math.Round(totalDiscountLocal - Math.Abs(s.Price), 2);
                         }
                     }
 

@@ -1,0 +1,4 @@
+// DitronWecStream imports this namespace and uses nothing from it yet.
+namespace Common.Model.ApiSellModel
+{
+}
