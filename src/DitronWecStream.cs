@@ -85,13 +85,11 @@ namespace CashRt
             try
             {
                 // Waits until any other caller has finished its whole exchange, including the
-                // reads.
-                while (_busy)
+                // reads. The check and the claim are one atomic step, so only one caller passes.
+                while (System.Threading.Interlocked.CompareExchange(ref _busy, true, false))
                 {
                     System.Threading.Thread.Sleep(500);
                 }
-
-                _busy = true;
 
                 byte[] bytes;
                 int commandCount = 0;
@@ -413,7 +411,8 @@ namespace CashRt
         /// set, the loop only remembers that an error happened. Once paper is back, the fiscal
         /// total decides whether the receipt was recorded. If it was not, the receipt is reset, a
         /// fresh ticket number is built and the same body is sent again. Returns true as soon as no
-        /// transaction is open.
+        /// transaction is open. Without the paper-end flag, a transaction still reported open after
+        /// 30 seconds, as when the device no longer answers, ends the wait with false.
         /// </summary>
         private bool checkOpenTran(string body, string cmd, double total, out string ticketNo)
         {
@@ -421,6 +420,7 @@ namespace CashRt
             string s;
             bool hasError = false;
             int retry = 5;
+            DateTime until = DateTime.Now.AddSeconds(30);
             while (IsOpenTrans())
             {
                 try
@@ -448,7 +448,7 @@ namespace CashRt
                                     if (GetFiscalClosingNumber(out s))
                                     {
                                         ticketNo = GenerateTicketNo(s, sN);
-                                        if (Send((body, cmd), out result))
+                                        if (Send((body, cmd), out result, false, false, false, 120))
                                         {
                                             hasError = false;
                                             return true;
@@ -458,6 +458,10 @@ namespace CashRt
                             }
                         }
                         retry--;
+                    }
+                    else if (DateTime.Now > until)
+                    {
+                        return false;
                     }
 
                     // The keep-alive poller is paused during Sell and returns, so this is the only
@@ -590,10 +594,11 @@ namespace CashRt
                 // it to tell whether the receipt was recorded.
                 _lastTotal = GetFiscalTotal() ?? 0;
 
-                // Returns are printed first as separate credit notes, one per returned ticket.
-                // Their result and ticket number are discarded: ticketNo is reset below for the
-                // sale.
-                ReturnItemReceipt(sellRows.Where(w => w.ReturnedTicketNo != null).ToArray(), false, out ticketNo);
+                // Returns are printed first as separate credit notes, one per returned ticket. A
+                // failed one fails the sale. Their ticket number is discarded: ticketNo is reset
+                // below for the sale.
+                if (!ReturnItemReceipt(sellRows.Where(w => w.ReturnedTicketNo != null).ToArray(), false, out ticketNo))
+                    return false;
 
                 bool withSell = sellRows.Any(a => a.ReturnedTicketNo == null);
                 if (!withSell)
@@ -736,7 +741,7 @@ namespace CashRt
 
                     if (payments.TotalTicket != 0)
                     {
-                        c += "CHIUS T=2";
+                        c += "CHIUS T=14";
                         if (tempTotal != payments.TotalTicket)
                             c += ", IMP=" + dblToStr(payments.TotalTicket, 2);
                         c += LF;
@@ -838,11 +843,15 @@ namespace CashRt
 
 
                             Logger.DebugInfo("Send Cash: " + c, 3000, "Sell");
-                            bool res = Send((c, "Sell"), out string result);
+                            bool res = Send((c, "Sell"), out string result, false, false, false, 120);
+
+                            // A refused batch that left no transaction open recorded nothing.
+                            if (!res && !IsOpenTrans())
+                                return false;
 
                             var ttr = string.Empty;
-                            // The reply to the batch does not decide the outcome. The result is
-                            // whatever checkOpenTran returns once the device closes the
+                            // Otherwise the reply to the batch does not decide the outcome. The
+                            // result is whatever checkOpenTran returns once the device closes the
                             // transaction, and its ticket number wins if it regenerated one.
                             res = checkOpenTran(c, "Sell", payments.Total, out ttr);
                             if (!string.IsNullOrEmpty(ttr) && ticketNo != ttr)
@@ -980,11 +989,11 @@ namespace CashRt
             if (totalDigit <= preDigit)
                 return c.Substring(0, totalDigit);
 
-            // "r" and "l" both append spaces, so the text starts at column 0 either way. Any other
-            // align value returns the text unchanged.
+            // "r" prepends spaces and "l" appends them. Any other align value returns the text
+            // unchanged.
             if (align.ToLower() == "r")
             {
-                return c.PadRight(totalDigit, ' ');
+                return c.PadLeft(totalDigit, ' ');
             }
 
             if (align.ToLower() == "c")
@@ -1117,14 +1126,14 @@ namespace CashRt
             {
                 // The cashier copy, with its extra line, prints first. The customer copy prints
                 // only if that one succeeded.
-                if (Send((commandReceiverSeeFiscal, "SellForInvoice"), out string restuls))
+                if (Send((commandReceiverSeeFiscal, "SellForInvoice"), out string restuls, false, false, false, 120))
                 {
-                    return Send((commandCliSeeFiscal, "SellForInvoice"), out restuls);
+                    return Send((commandCliSeeFiscal, "SellForInvoice"), out restuls, false, false, false, 120);
                 }
                 else return false;
             }
             else
-                return Send((commandCliSeeFiscal, "SellNoFiscal"), out string pp);
+                return Send((commandCliSeeFiscal, "SellNoFiscal"), out string pp, false, false, false, 120);
         }
 
         public bool PrintManageDocument(string[] rows, string barcode)
@@ -1166,7 +1175,7 @@ namespace CashRt
 
             commandCliSeeFiscal += "nofis chiudi" + LF;
 
-            return Send((commandCliSeeFiscal, "PrintManageDocument"), out string pp);
+            return Send((commandCliSeeFiscal, "PrintManageDocument"), out string pp, false, false, false, 120);
         }
 
         public bool SendPVat()
@@ -1317,6 +1326,8 @@ namespace CashRt
                                 }
                                 c += "CHIUS" + LF;
                                 bool res = Send((c, "ReturnReceipt"), out string result, false, false, false, 120);
+                                if (!res && !IsOpenTrans())
+                                    return false;
 
                                 res = checkOpenTran(c, "ReturnReceipt", 0, out string ttr2);
                                 if (!string.IsNullOrEmpty(ttr2) && ticketNo != ttr2)
@@ -1409,7 +1420,7 @@ namespace CashRt
 
             commandCliSeeFiscal += "nofis chiudi" + LF;
 
-            return Send((commandCliSeeFiscal, "CancelNoFiscal"), out string pp);
+            return Send((commandCliSeeFiscal, "CancelNoFiscal"), out string pp, false, false, false, 120);
         }
 
     }

@@ -328,7 +328,7 @@ namespace CashRt.Epson
 
             if (align.ToLower() == "r")
             {
-                return c.PadRight(totalDigit, ' ');
+                return c.PadLeft(totalDigit, ' ');
             }
             else if (align.ToLower() == "c")
             {
@@ -733,9 +733,11 @@ namespace CashRt.Epson
             ticketNo = null;
 
             // Rows with a ReturnedTicketNo are refunded first, each original ticket on its own
-            // receipt, before the sale receipt for the other rows. When every row is a return,
-            // ticketNo keeps the last refund's number and the method returns here.
-            ReturnItemReceipt(sellRows.Where(w => w.ReturnedTicketNo != null).ToArray(), out ticketNo);
+            // receipt, before the sale receipt for the other rows. A failed refund fails the sale.
+            // When every row is a return, ticketNo keeps the last refund's number and the method
+            // returns here.
+            if (!ReturnItemReceipt(sellRows.Where(w => w.ReturnedTicketNo != null).ToArray(), out ticketNo))
+                return false;
 
             bool hasSellSelect = sellRows.Any(w => w.ReturnedTicketNo == null);
 
@@ -1269,9 +1271,9 @@ namespace CashRt.Epson
         {
             try
             {
-                _fiscalprinter.Close();
-                _cashDrawer.Close();
-                _lineDisplay.Close();
+                _posCommonFP?.Close();
+                _cashDrawer?.Close();
+                _lineDisplay?.Close();
             }
             catch (PosControlException pex)
             {

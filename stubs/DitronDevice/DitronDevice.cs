@@ -187,6 +187,9 @@ namespace DitronStandIn
             }
             if (cmd.StartsWith("VENDREP="))
             {
+                // Departments are numbered from 1.
+                if (cmd.StartsWith("VENDREP=0,"))
+                    return "ERROR 5";
                 if (_document == null)
                     Open("sale");
                 long amount = Cents(cmd, "PRE=");

@@ -60,6 +60,7 @@ namespace Microsoft.PointOfService
         private long _receiptAmount;
         private long _receiptPaid;
         private List<string> _lastReceipt = new List<string>();
+        private bool _coverOpen;
 
         internal FiscalPrinter(string hardwarePath) : base("FP", hardwarePath)
         {
@@ -74,12 +75,17 @@ namespace Microsoft.PointOfService
 
         /// <summary>
         /// Plays a person at the printer that is open: raises its StatusUpdateEvent with the
-        /// status, 11 when the cover opens and 12 when it closes.
+        /// status, 11 when the cover opens and 12 when it closes. No receipt starts while the
+        /// cover is open.
         /// </summary>
         public static void SimulateStatusUpdate(int status)
         {
             if (_openPrinter != null)
+            {
+                if (status == 11 || status == 12)
+                    _openPrinter._coverOpen = status == 11;
                 _openPrinter.OnStatusUpdate(status);
+            }
         }
 
         public override void Open()
@@ -128,6 +134,8 @@ namespace Microsoft.PointOfService
         {
             if (_receipt != null)
                 throw Refused("A receipt is already open");
+            if (_coverOpen)
+                throw Refused("The cover is open");
             _receipt = new List<string>();
             _receiptAmount = 0;
             _receiptPaid = 0;

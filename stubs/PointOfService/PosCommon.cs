@@ -39,6 +39,7 @@ namespace Microsoft.PointOfService
         {
             DeviceEnabled = false;
             State = "Closed";
+            Print("closed");
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Common.Model;
 using StandardHelper.Models;
 using Xunit;
@@ -104,6 +105,19 @@ namespace CashRt.Tests
         }
 
         [Fact]
+        public void ARefusedSaleOrCreditNoteFailsSellAndReturnItemReceipt()
+        {
+            long before = _cash.GetFiscalTotal().Value;
+            var noDepartment = new[] { new SellRow { Description = "Pane", Department = 0, Quantity = 1, Price = 2.00 } };
+            var otherRegister = new[] { Returned("Pane", -2.00, "0001-0001-OTHER", DateTime.Today) };
+
+            Assert.False(_cash.Sell(noDepartment, new Payments { Total = 2.00, TotalCash = 2.00 }, null, out string ticketNo));
+            Assert.False(_cash.ReturnItemReceipt(otherRegister, out ticketNo));
+            Assert.False(_cash.Sell(otherRegister, new Payments(), null, out ticketNo));
+            Assert.Equal(before, _cash.GetFiscalTotal());
+        }
+
+        [Fact]
         public void CancelReceiptVoidsTheDocumentAndCancelNoFiscalPrintsIt()
         {
             long before = _cash.GetFiscalTotal().Value;
@@ -172,7 +186,7 @@ namespace CashRt.Tests
             {
                 "nofis riga='" + new string(' ', 18) + "Centro" + new string(' ', 16) + "'",
                 "nofis riga='" + "Sinistra".PadRight(40) + "'",
-                "nofis riga='" + "Destra".PadRight(40) + "'",
+                "nofis riga='" + "Destra".PadLeft(40) + "'",
                 "nofis riga='Tale e quale'",
                 "nofis riga='12345', barcode",
                 "",
@@ -258,6 +272,9 @@ namespace CashRt.Tests
             List<string> sent = Sell(new[] { Row("Spesa", 50) }, payments);
 
             Assert.Equal(new[] { "CHIUS T=14, IMP=5.00", "CHIUS T=2, IMP=10.00", "CHIUS T=3, IMP=10.00", "CHIUS T=5, IMP=10.00", "CHIUS T=1" }, sent.Where(l => l.StartsWith("CHIUS")));
+
+            sent = Sell(new[] { Row("Spesa", 10) }, new Payments { Total = 10, TotalTicket = 4, TotalCash = 6 });
+            Assert.Equal(new[] { "CHIUS T=14, IMP=4.00", "CHIUS T=1" }, sent.Where(l => l.StartsWith("CHIUS")));
         }
 
         [Fact]
@@ -307,6 +324,19 @@ namespace CashRt.Tests
                 Assert.True(cash.FiscalCloseIsLastOp());
                 Assert.Equal(DateTime.Today, cash.GetLastFiscalClose().Value.Date);
                 Assert.False(cash.IsNecessaryFiscalClose());
+            }
+        }
+
+        [Fact]
+        public void SellGivesUpOnAReceiptThatStaysOpen()
+        {
+            using (var register = new DitronRegister())
+            {
+                // Half the total is paid, so the device keeps the receipt open.
+                var sell = Task.Run(() => register.Cash.Sell(Rows, new Payments { Total = 2.00, TotalCash = 1.00 }, null, out string ticketNo));
+
+                Assert.True(sell.Wait(TimeSpan.FromSeconds(90)));
+                Assert.False(sell.Result);
             }
         }
 

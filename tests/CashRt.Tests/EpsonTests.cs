@@ -162,6 +162,15 @@ namespace CashRt.Tests
         }
 
         [Fact]
+        public void SellFailsWhenTheRefundIsRefused()
+        {
+            EpsonRT cash = Create();
+            FiscalPrinter.SimulateStatusUpdate(11);
+
+            Assert.False(cash.Sell(new[] { Returned("Pane", -2.50, "0003-0001-" + PrinterId, new DateTime(2026, 12, 10)) }, new Payments(), null, out string ticketNo));
+        }
+
+        [Fact]
         public void CancelReceiptPrintsAVoidDocument()
         {
             EpsonRT cash = Create();
@@ -216,7 +225,7 @@ namespace CashRt.Tests
             EpsonRT cash = Create();
             string printed = Settings.Printed(() => Assert.True(cash.PrintManageDocument(new[] { "@Centro@", "@Sinistra", "Destra@", "Tale e quale" }, "12345")));
 
-            Assert.Equal(new[] { "FP DOCUMENTO GESTIONALE", "FP " + Centred("Centro", 45), "FP " + "Sinistra".PadRight(45), "FP " + "Destra".PadRight(45), "FP Tale e quale", "FP BARCODE 12345", "FP FINE DOCUMENTO" }, Lines(printed));
+            Assert.Equal(new[] { "FP DOCUMENTO GESTIONALE", "FP " + Centred("Centro", 45), "FP " + "Sinistra".PadRight(45), "FP " + "Destra".PadLeft(45), "FP Tale e quale", "FP BARCODE 12345", "FP FINE DOCUMENTO" }, Lines(printed));
         }
 
         [Fact]
@@ -262,7 +271,7 @@ namespace CashRt.Tests
         [Fact]
         public void OpenCashOpensTheDrawerOnlyWithCashHandling()
         {
-            Assert.Equal("CD open at 127.0.0.1" + Environment.NewLine + "CD drawer opened" + Environment.NewLine, Settings.Printed(() => Assert.True(Create().OpenCash())));
+            Assert.Equal(new[] { "CD open at 127.0.0.1", "CD drawer opened", "CD closed" }, Lines(Settings.Printed(() => Assert.True(Create().OpenCash()))));
             Assert.Equal("", Settings.Printed(() => Assert.True(Create(false).OpenCash())));
         }
 
@@ -291,6 +300,17 @@ namespace CashRt.Tests
         public void SendFeesRTHasNothingToSend()
         {
             Assert.True(Create().SendFeesRT());
+        }
+
+        [Fact]
+        public void CloseClosesEveryDeviceThatInitOpened()
+        {
+            EpsonRT withoutCash = Create(false);
+            var nonFiscal = new EpsonRT("127.0.0.1", EpsonModel.FP_90III, false);
+            Settings.Printed(() => Assert.True(nonFiscal.Init(false)));
+
+            foreach (EpsonRT cash in new[] { withoutCash, nonFiscal })
+                Assert.Equal(new[] { "FP closed", "LD closed" }, Lines(Settings.Printed(() => cash.Close())));
         }
 
         [Fact]
