@@ -650,7 +650,7 @@ namespace CashRt
 
                         if (row.Increments != 0)
                         {
-                            c += "inp num=" + dblToStr(row.Increments, 2) + ", term=34\r\n";
+                            c += "inp num=" + dblToStr(row.Increments, 2) + ", term=34" + LF;
                         }
 
                         if (row.Discount != null && row.Discount != 0)
@@ -659,7 +659,7 @@ namespace CashRt
                         }
                         if (!string.IsNullOrEmpty(row.Description2))
                         {
-                            c += "prmsg riga='" + PosRevHelper.CleanInputPosRev(row.Description2) + "'\r\n";
+                            c += "prmsg riga='" + PosRevHelper.CleanInputPosRev(row.Description2) + "'" + LF;
                         }
                     }
                     else if (row.Quantity < 0)
@@ -675,7 +675,7 @@ namespace CashRt
                             // the description is cut to 29.
                             desc = string.Format("{0}x {1} ({2})", row.Quantity, des.Substring(0, 31 - (desc.Length - 40)), row.Price.ToString("#0.00"));
                         }
-                        c += "prmsg riga ='" + desc + "'\r\n";
+                        c += "prmsg riga ='" + desc + "'" + LF;
                     }
                 }
 
@@ -701,7 +701,7 @@ namespace CashRt
                     {
                         // A negative Arr becomes a surcharge: TotalIncrements - Arr. Example: Arr
                         // -0.03 with no increments gives "inp num=0.03".
-                        c += "inp num=" + dblToStr(payments.TotalIncrements - payments.Arr, 2) + ", term=34\r\n";
+                        c += "inp num=" + dblToStr(payments.TotalIncrements - payments.Arr, 2) + ", term=34" + LF;
                     }
 
                     if (payments.Tickets.Length != 0)
@@ -787,19 +787,19 @@ namespace CashRt
                                 foreach (var end in payments.EndStrings)
                                 {
                                     var endstr = PosRevHelper.CleanInputPosRev(end).Replace("€", "E").Replace("E.", "E");
-                                    string centredEnd = "";
+                                    string paddedEnd = "";
                                     if (endstr.Length < 40)
                                     {
                                         // Padded on the right only, so end strings are
                                         // left-aligned to 40 columns.
                                         int diff = 40 - endstr.Length;
-                                        centredEnd = endstr + "".PadRight(diff, ' ');
+                                        paddedEnd = endstr + "".PadRight(diff, ' ');
                                     }
                                     else
                                     {
-                                        centredEnd = endstr;
+                                        paddedEnd = endstr;
                                     }
-                                    c += "alleg riga='" + centredEnd + "'" + LF;
+                                    c += "alleg riga='" + paddedEnd + "'" + LF;
                                 }
                             }
 
@@ -1126,9 +1126,9 @@ namespace CashRt
             {
                 // The cashier copy, with its extra line, prints first. The customer copy prints
                 // only if that one succeeded.
-                if (Send((commandReceiverSeeFiscal, "SellForInvoice"), out string restuls, false, false, false, 120))
+                if (Send((commandReceiverSeeFiscal, "SellForInvoice"), out string result, false, false, false, 120))
                 {
-                    return Send((commandCliSeeFiscal, "SellForInvoice"), out restuls, false, false, false, 120);
+                    return Send((commandCliSeeFiscal, "SellForInvoice"), out result, false, false, false, 120);
                 }
                 else return false;
             }
