@@ -191,7 +191,7 @@ namespace CashRt
         /// because the device expects '.', and cultures with ',' would print 3,46 instead of 3.46.
         /// Math.Round rounds exact midpoints to even: 0.125 becomes 0.12.
         /// </summary>
-        private string dblToStr(double num, int digit) { return Math.Round(num, digit).ToString("0.00").Replace(',', '.').ToString(); }
+        private string dblToStr(double num, int digit) { return Math.Round(num, digit).ToString("0.00").Replace(',', '.'); }
 
         private bool ChangeState(out RtState? newState)
         {
@@ -1001,7 +1001,6 @@ namespace CashRt
                 // Pads the left with half the gap plus one, then the right up to the width.
                 // Example: "ABCD" at width 40 gives 19 spaces, ABCD, then 17 spaces.
                 c = c.PadLeft(((totalDigit - preDigit) / 2) + preDigit + 1, ' ');
-                preDigit = c.Length;
                 return c.PadRight(totalDigit, ' ');
             }
             else if (align.ToLower() == "l")

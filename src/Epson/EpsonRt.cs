@@ -236,8 +236,7 @@ namespace CashRt.Epson
         {
             try
             {
-                var currentDate = _fiscalprinter.GetDate();
-                return currentDate;
+                return _fiscalprinter.GetDate();
             }
             catch (Exception ex)
             {
@@ -333,7 +332,6 @@ namespace CashRt.Epson
             else if (align.ToLower() == "c")
             {
                 c = c.PadLeft(((totalDigit - n) / 2) + n + 1, ' ');
-                n = c.Length;
 
                 return c.PadRight(totalDigit, ' ');
             }
@@ -355,7 +353,7 @@ namespace CashRt.Epson
             // digit only affects the rounding; the format always shows two decimals. The comma is
             // swapped for a dot so that a culture with comma decimals still prints 3.456 as
             // "3.46".
-            return Math.Round(num, digit).ToString("0.00").Replace(',', '.').ToString();
+            return Math.Round(num, digit).ToString("0.00").Replace(',', '.');
         }
 
         /// <summary>
@@ -485,7 +483,7 @@ namespace CashRt.Epson
 
                 Logger.VerboseInfo($"Creating instance of FiscalPrinter device ");
 
-                _posCommonFP = (PosCommon)_posExplorer.CreateInstance(di);
+                _posCommonFP = _posExplorer.CreateInstance(di);
                 _posCommonFP.StatusUpdateEvent += onStatusUpdateEvent;
                 _posCommonFP.Open();
                 // Claim must come before DeviceEnabled. The device is given 1000 ms to grant
@@ -510,7 +508,7 @@ namespace CashRt.Epson
 
                 DeviceInfo di2 = _posExplorer.GetDevice(DeviceType.LineDisplay, "LineDisplay1");
 
-                _lineDisplay = (LineDisplay)(PosCommon)_posExplorer.CreateInstance(di2);
+                _lineDisplay = (LineDisplay)_posExplorer.CreateInstance(di2);
                 _lineDisplay.Open();
                 _lineDisplay.Claim(1000);
                 _lineDisplay.DeviceEnabled = true;
@@ -541,7 +539,7 @@ namespace CashRt.Epson
                 {
                     DeviceInfo di = _posExplorer.GetDevice(DeviceType.CashDrawer, "CashDrawer1");
 
-                    _cashDrawer = (CashDrawer)(PosCommon)_posExplorer.CreateInstance(di);
+                    _cashDrawer = (CashDrawer)_posExplorer.CreateInstance(di);
                     _cashDrawer.Open();
 
                     _cashDrawer.Claim(1000);

@@ -42,7 +42,7 @@ namespace CashRt.Epson
             _cDAutoOpen = cDAutoOpen ? "TRUE" : "FALSE";
             _printerOverwrite = printerOverwrite ? "TRUE" : "FALSE";
             _cashID = cashID;
-            _traceEnable = traceEnable ? "TRUE" : "FALSE"; ;
+            _traceEnable = traceEnable ? "TRUE" : "FALSE";
 
         }
 
