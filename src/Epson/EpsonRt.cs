@@ -76,14 +76,14 @@ namespace CashRt.Epson
             {
                 Logger.DebugInfo($"Status: {d}");
                 string StatusMessage = "unknown";
-                RtState statusMessage2 = RtState.None;
+                RtState newState = RtState.None;
                 switch (d.Status)
                 {
                     case 12:
                         StatusMessage = "Cover OK";
                         break;
                     case 11:
-                        statusMessage2 = RtState.CoverOpen;
+                        newState = RtState.CoverOpen;
                         StatusMessage = "Cover Open";
                         break;
                     case 1001:
@@ -93,7 +93,7 @@ namespace CashRt.Epson
                         StatusMessage = "Journal Cover OK";
                         break;
                     case 60:
-                        statusMessage2 = RtState.CoverOpen;
+                        newState = RtState.CoverOpen;
                         StatusMessage = "Journal Cover Open";
                         break;
                     case 21:
@@ -121,7 +121,7 @@ namespace CashRt.Epson
                         StatusMessage = "Receipt Cover OK";
                         break;
                     case 62:
-                        statusMessage2 = RtState.CoverOpen;
+                        newState = RtState.CoverOpen;
                         StatusMessage = "Receipt Cover Open";
                         break;
                     case 24:
@@ -137,15 +137,15 @@ namespace CashRt.Epson
                         StatusMessage = "Slip Cover OK";
                         break;
                     case 64:
-                        statusMessage2 = RtState.CoverOpen;
+                        newState = RtState.CoverOpen;
                         StatusMessage = "Slip Cover Open";
                         break;
                     case 27:
-                        statusMessage2 = RtState.PrinterPaperEnd;
+                        newState = RtState.PrinterPaperEnd;
                         StatusMessage = "Slip Empty";
                         break;
                     case 28:
-                        statusMessage2 = RtState.PrinterPaperNearEnd;
+                        newState = RtState.PrinterPaperNearEnd;
                         StatusMessage = "Slip Near Empty";
                         break;
                     case 29:
@@ -179,10 +179,10 @@ namespace CashRt.Epson
 
                 // Handlers receive the old state and then the new one. LastState is updated only
                 // after they run.
-                if (LastState != statusMessage2)
+                if (LastState != newState)
                 {
-                    OnStatusChanged?.Invoke(this, LastState, statusMessage2);
-                    LastState = statusMessage2;
+                    OnStatusChanged?.Invoke(this, LastState, newState);
+                    LastState = newState;
                 }
 
                 Logger.Info($"Status: {StatusMessage}");
@@ -638,8 +638,8 @@ namespace CashRt.Epson
         {
             try
             {
-                var fDate = _fiscalprinter.GetData(FiscalData.PrinterId, 0);
-                var val = fDate.Data;
+                var fPrinterId = _fiscalprinter.GetData(FiscalData.PrinterId, 0);
+                var val = fPrinterId.Data;
 
                 Logger.DebugInfo("Returned printerId: " + val);
 
@@ -861,7 +861,7 @@ namespace CashRt.Epson
                     {
                         foreach (string posPayment in payments.PosPayment)
                         {
-                            string pasdedString = "";
+                            string paddedString = "";
 
                             // POS payment lines shorter than 40 characters are centred in 40
                             // columns, with the odd space going to the right. For example, 31
@@ -869,15 +869,15 @@ namespace CashRt.Epson
                             // print unchanged.
                             if (posPayment.Length < 40)
                             {
-                                int leftPading = (int)Math.Floor((40 - posPayment.Length) / 2.0);
-                                int rightPading = 40 - posPayment.Length - leftPading;
+                                int leftPadding = (int)Math.Floor((40 - posPayment.Length) / 2.0);
+                                int rightPadding = 40 - posPayment.Length - leftPadding;
 
-                                pasdedString = "".PadRight(leftPading, ' ') + posPayment + "".PadRight(rightPading, ' ');
+                                paddedString = "".PadRight(leftPadding, ' ') + posPayment + "".PadRight(rightPadding, ' ');
                             }
                             else
-                                pasdedString = posPayment;
+                                paddedString = posPayment;
 
-                            _fiscalprinter.PrintRecMessage(pasdedString);
+                            _fiscalprinter.PrintRecMessage(paddedString);
                         }
                     }
 
@@ -1458,11 +1458,11 @@ namespace CashRt.Epson
 
                                 // Each row refunds |Price| scaled by 10000 and rounded to a whole
                                 // number, so a price of -2.50 gives 25000.
-                                decimal localDiscount = Math.Abs(decimal.Round((decimal)s.Price * 10000, 0));
+                                decimal refundAmount = Math.Abs(decimal.Round((decimal)s.Price * 10000, 0));
 
-                                Logger.DebugInfo($"DESC=[{s.Description}] AMOUNT=[{localDiscount}] VAT=[{vatIdentifier}] PRICE=[{s.Price}]");
+                                Logger.DebugInfo($"DESC=[{s.Description}] AMOUNT=[{refundAmount}] VAT=[{vatIdentifier}] PRICE=[{s.Price}]");
 
-                                _fiscalprinter.PrintRecRefund(s.Description, localDiscount, vatIdentifier);
+                                _fiscalprinter.PrintRecRefund(s.Description, refundAmount, vatIdentifier);
 
                                 paymentToPay += (decimal)s.Price;
                             }
