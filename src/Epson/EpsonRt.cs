@@ -470,7 +470,7 @@ namespace CashRt.Epson
 
                 _posExplorer = new PosExplorer();
 
-                Logger.VerboseInfo($"Taking FiscalPrinter device ");
+                Logger.VerboseInfo("Taking FiscalPrinter device ");
 
                 // The logical names must match the configured devices. A missing fiscal printer
                 // throws, and Init returns false.
@@ -481,7 +481,7 @@ namespace CashRt.Epson
                     throw new Exception("Pos 'FiscalPrinter1' not found");
                 }
 
-                Logger.VerboseInfo($"Creating instance of FiscalPrinter device ");
+                Logger.VerboseInfo("Creating instance of FiscalPrinter device ");
 
                 _posCommonFP = _posExplorer.CreateInstance(di);
                 _posCommonFP.StatusUpdateEvent += onStatusUpdateEvent;
@@ -1007,7 +1007,7 @@ namespace CashRt.Epson
             {
                 _fiscalprinter.BeginNonFiscal();
 
-                _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, $"DESCRIZIONE                         EURO");
+                _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, "DESCRIZIONE                         EURO");
 
                 foreach (var s in sellRows)
                 {
@@ -1061,20 +1061,20 @@ namespace CashRt.Epson
                         // This line prints only when the row has a discount that is not null and
                         // not zero.
                         _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt,
-                            $"SCONTO".PadRight(30, ' ') +
+                            "SCONTO".PadRight(30, ' ') +
                             ("-" + discount).PadLeft(10, ' '));
                     }
                 }
 
-                if (payments.TotalDiscount > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, $"SCONTO".PadRight(30, ' ') + ("-" + dblToStr(payments.TotalDiscount, 2)).PadLeft(10, ' '));
+                if (payments.TotalDiscount > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, "SCONTO".PadRight(30, ' ') + ("-" + dblToStr(payments.TotalDiscount, 2)).PadLeft(10, ' '));
 
-                _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, $"TOTALE".PadRight(30, ' ') + dblToStr(payments.Total, 2).PadLeft(10, ' '));
+                _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, "TOTALE".PadRight(30, ' ') + dblToStr(payments.Total, 2).PadLeft(10, ' '));
 
-                if (payments.TotalCoupon > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, $"COUPON".PadRight(30, ' ') + dblToStr(payments.TotalCoupon, 2).PadLeft(10, ' '));
-                if (payments.TotalCard > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, $"ELETTRONICO".PadRight(30, ' ') + dblToStr(payments.TotalCard, 2).PadLeft(10, ' '));
-                if (payments.TotalCash > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, $"CONTANTI".PadRight(30, ' ') + dblToStr(payments.TotalCash, 2).PadLeft(10, ' '));
-                if (payments.TotalCredit > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, $"A CREDITO".PadRight(30, ' ') + dblToStr(payments.TotalCredit, 2).PadLeft(10, ' '));
-                if (payments.TotalTicket > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, $"TICKET".PadRight(30, ' ') + dblToStr(payments.TotalTicket, 2).PadLeft(10, ' '));
+                if (payments.TotalCoupon > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, "COUPON".PadRight(30, ' ') + dblToStr(payments.TotalCoupon, 2).PadLeft(10, ' '));
+                if (payments.TotalCard > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, "ELETTRONICO".PadRight(30, ' ') + dblToStr(payments.TotalCard, 2).PadLeft(10, ' '));
+                if (payments.TotalCash > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, "CONTANTI".PadRight(30, ' ') + dblToStr(payments.TotalCash, 2).PadLeft(10, ' '));
+                if (payments.TotalCredit > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, "A CREDITO".PadRight(30, ' ') + dblToStr(payments.TotalCredit, 2).PadLeft(10, ' '));
+                if (payments.TotalTicket > 0) _fiscalprinter.PrintNormal(FiscalPrinterStations.Receipt, "TICKET".PadRight(30, ' ') + dblToStr(payments.TotalTicket, 2).PadLeft(10, ' '));
 
                 if (forInvoice)
                 {
@@ -1381,7 +1381,7 @@ namespace CashRt.Epson
                         string d = documentDate;
                         string p = separ[2];
 
-                        DirectIOData directIOData = _posCommonFP.DirectIO(0, 0x436, new string[] { $"0140" + $"01VOID {z} {n} {d} {p}" });
+                        DirectIOData directIOData = _posCommonFP.DirectIO(0, 0x436, new string[] { "0140" + $"01VOID {z} {n} {d} {p}" });
 
                         int dateRet = directIOData.Data;
                         Logger.DebugInfo(string.Format("dateRet: {0}", dateRet));
